@@ -1,0 +1,38 @@
+// Stand-in for the Unity engine: JsonUtility with Unity's rules, handed on to System.Text.Json.
+using System;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// Public instance fields only, never properties; read-only fields and delegates are left out.
+    /// </summary>
+    public static class JsonUtility
+    {
+        static readonly JsonSerializerOptions Compact = Options(false), Pretty = Options(true);
+
+        static JsonSerializerOptions Options(bool indented) => new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            WriteIndented = indented,
+            NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
+        };
+
+        static void FieldsOnly(JsonTypeInfo info)
+        {
+            if (info.Kind != JsonTypeInfoKind.Object) return;
+            for (int i = info.Properties.Count - 1; i >= 0; i--)
+                if (!(info.Properties[i].AttributeProvider is FieldInfo f) || f.IsInitOnly || typeof(Delegate).IsAssignableFrom(f.FieldType))
+                    info.Properties.RemoveAt(i);
+        }
+
+        public static string ToJson(object obj) => ToJson(obj, false);
+        public static string ToJson(object obj, bool prettyPrint) =>
+            obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? Pretty : Compact);
+        public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, Compact);
+    }
+}
