@@ -76,11 +76,11 @@ namespace FPVRacer.Flight
                     res.applied++;
                     continue;
                 }
-                // A rejected rates_type shows up twice in unsupported: once with its value from
-                // ApplyOne and once as the bare key here.
+                // A rejected rates_type counts once: ApplyOne already put it with its value into
+                // unsupported, so it is not counted as unknown here.
                 if (IsKnownUnsupported(key))
                     res.unsupported.Add(key);
-                else
+                else if (key != "rates_type")
                     res.unknown++;
             }
 

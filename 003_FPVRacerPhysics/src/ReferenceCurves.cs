@@ -14,15 +14,15 @@ namespace FPVRacer.Physics
         /// <summary>ESC output for the motor command 0..1 in 1000 steps.</summary>
         public static readonly float[] Esc = new float[1000];
 
-        const float StallDegrees = 12f;
-        const float StallLift = 1.2f;
+        const float StallDegrees = 18f;
+        const float StallLift = 1.4f;
 
         static ReferenceCurves()
         {
             for (int i = 0; i < PropLift.Length; i++)
             {
                 float degrees = i * 0.1f;
-                // Thin-aerofoil slope of 0.1 per degree up to the stall peak; past it the lift
+                // A slope of about 0.08 per degree up to the stall peak; past it the lift
                 // decays towards a flat plate's sin(2a).
                 float plate = Mathf.Sin(2f * degrees * Mathf.Deg2Rad);
                 float plateAtStall = Mathf.Sin(2f * StallDegrees * Mathf.Deg2Rad);

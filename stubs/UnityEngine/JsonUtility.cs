@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: JsonUtility with Unity's rules, handed on to System.Text.Json.
 using System;
 using System.Reflection;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
@@ -17,6 +18,7 @@ namespace UnityEngine
         static JsonSerializerOptions Options(bool indented) => new JsonSerializerOptions
         {
             IncludeFields = true,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             WriteIndented = indented,
             NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
             TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
