@@ -9,7 +9,8 @@ using System.Text.Json.Serialization.Metadata;
 namespace UnityEngine
 {
     /// <summary>
-    /// Public instance fields only, never properties; read-only fields and delegates are left out.
+    /// Public instance fields of serializable types only, never properties; read-only fields and
+    /// delegates are left out.
     /// </summary>
     public static class JsonUtility
     {
@@ -28,9 +29,14 @@ namespace UnityEngine
         {
             if (info.Kind != JsonTypeInfoKind.Object) return;
             for (int i = info.Properties.Count - 1; i >= 0; i--)
-                if (!(info.Properties[i].AttributeProvider is FieldInfo f) || f.IsInitOnly || typeof(Delegate).IsAssignableFrom(f.FieldType))
+                if (!(info.Properties[i].AttributeProvider is FieldInfo f) || f.IsInitOnly || !Serializable(f.FieldType))
                     info.Properties.RemoveAt(i);
         }
+
+        // Primitive, enum, string and [Serializable] types, and arrays of them; never delegates.
+        static bool Serializable(Type t) => t.IsArray ? Serializable(t.GetElementType())
+            : t.IsPrimitive || t.IsEnum || t == typeof(string)
+              || (t.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(t);
 
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint) =>

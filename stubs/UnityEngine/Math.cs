@@ -4,6 +4,7 @@ using System;
 
 namespace UnityEngine
 {
+    [Serializable]
     public struct Vector2
     {
         public float x, y;
@@ -11,6 +12,7 @@ namespace UnityEngine
         public float magnitude => Mathf.Sqrt(x * x + y * y);
     }
 
+    [Serializable]
     public struct Vector3
     {
         public float x, y, z;
@@ -57,6 +59,7 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
+    [Serializable]
     public struct Quaternion
     {
         public float x, y, z, w;
@@ -196,6 +199,7 @@ namespace UnityEngine
         }
     }
 
+    [Serializable]
     public struct Rect
     {
         public float x, y, width, height;
