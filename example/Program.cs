@@ -85,7 +85,8 @@ static class Program
         var logger = new FlightLogger(log);
         logger.StartSession(cfg, fc, state, "example");
         var perf = new PerfLogger();
-        perf.StartSession(Path.Combine(log ?? FlightLogger.DefaultDirectory, "perf.csv"));
+        string folder = logger.CurrentPath != null ? Path.GetDirectoryName(logger.CurrentPath) : log ?? FlightLogger.DefaultDirectory;
+        perf.StartSession(Path.Combine(folder, "perf.csv"));
 
         var frame = Stopwatch.StartNew();
         int steps = (int)Math.Round(seconds / Dt), substeps = 0, frames = 1;
