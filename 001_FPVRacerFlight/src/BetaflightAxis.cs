@@ -62,7 +62,6 @@ namespace FPVRacer.Flight
         public float Update(float setpoint, float gyro, float dt, float gyroLpf1Hz, float dtermLpf1Hz,
                             float tpaFactor, float antiGravityBoost, float lastMixRange)
         {
-            dt = Mathf.Max(dt, 1e-6f);
             float g = _gyroLpf2.Apply(_gyroLpf1.Apply(gyro, gyroLpf1Hz, dt), GyroLpf2Hz, dt);
             float gD = _dtermLpf2.Apply(_dtermLpf1.Apply(g, dtermLpf1Hz, dt), DtermLpf2Hz, dt);
             if (!_primed) { _prevGyroD = gD; _prevSetpoint = setpoint; _primed = true; }

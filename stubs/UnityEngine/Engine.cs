@@ -57,7 +57,7 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() where T : Component
+        internal T GetComponent<T>() where T : Component
         {
             foreach (Component c in components) if (c is T t && c) return t;
             return null;
