@@ -88,6 +88,8 @@ static class Program
         string folder = logger.CurrentPath != null ? Path.GetDirectoryName(logger.CurrentPath) : log ?? FlightLogger.DefaultDirectory;
         perf.StartSession(Path.Combine(folder, "perf.csv"));
 
+        // The reference rotors draw from ReferencePack, the RotorModel path from HardwarePack.
+        bool reference = cfg.UsesSourceDynamics;
         var frame = Stopwatch.StartNew();
         int steps = (int)Math.Round(seconds / Dt), substeps = 0, frames = 1;
         for (int n = 1; n <= steps; n++)
@@ -98,8 +100,6 @@ static class Program
             state = physics.Simulate(state, Dt);
             bool contact = rig != null && rig.Collided;
             if (contact) fc.OnCollision(state.angularVelocity);
-            // The reference rotors draw from ReferencePack, the RotorModel path from HardwarePack.
-            bool reference = cfg.UsesSourceDynamics;
             float volts = reference ? physics.ReferencePack.Voltage : physics.HardwarePack.Voltage;
             float mah = reference ? physics.ReferencePack.UsedMah : physics.HardwarePack.UsedMah;
             logger.LogStep(state, fc, cmds, physics.GetMotorRPMs(), Dt, physics.LastPropwashTorque, physics.LastTotalThrust,
