@@ -10,10 +10,11 @@ namespace FPVRacer.Flight
     {
         /// <summary>
         /// Multiline lets ^ and $ match per line, so each "set" line of a pasted dump is one match;
-        /// the lazy value group with trailing \s* keeps trailing spaces out of the value.
+        /// the lazy value group with trailing \s* keeps trailing spaces out of the value. Only spaces
+        /// and tabs may follow '=', so an empty value never takes the next line as its value.
         /// </summary>
         static readonly Regex SetRx = new Regex(
-            @"^\s*set\s+([a-z0-9_]+)\s*=\s*(.+?)\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            @"^\s*set\s+([a-z0-9_]+)\s*=[ \t]*(.+?)\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
         // Bekannt, aber (noch) nicht simuliert.
         static readonly HashSet<string> KnownUnsupported = new HashSet<string>

@@ -25,10 +25,10 @@ namespace FPVRacer.Flight
             // Expo: verformt die Mitte, Vollausschlag bleibt 1.
             float expoStick = stick * (1f - expo) + sign * expo * x * x * x;
 
-            // Grundrate: bis rcRate 2 linear ×200, darüber steiler.
+            // Grundrate: bis rcRate 2 linear ×200, darüber steiler (je Einheit über 2 kommen 14.54 dazu).
             float baseRate = rcRate <= 2f
                 ? rcRate * 200f
-                : (rcRate - 1.428f) * 1000f;
+                : (rcRate + 14.54f * (rcRate - 2f)) * 200f;
 
             // SuperRate: beschleunigt die Kurve nach außen.
             float superFactor = 1f / Mathf.Max(1f - x * superRate, 0.01f);

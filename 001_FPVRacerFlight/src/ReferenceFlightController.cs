@@ -637,6 +637,8 @@ namespace FPVRacer.Flight {
                     // deg/s in one tick, each gives a boost of 0.054.
                     float dMinGyroFactor = d_min_gain * dMinGyroGain / dMinLowpassHz;
                     float dMinSetpointFactor = d_min_gain * dMinSetpointGain * d_min_advance * pidFrequency / (100f * dMinLowpassHz);
+                    // An axis without D-min keeps its full D, not the factor of the axis before.
+                    dMinFactor = 1f;
                     if (dMinPercent[axis] > 0f) {
                         float gyroFactor = Mathf.Abs(delta) * dMinGyroFactor;
                         float setpointFactor = Mathf.Abs(setpointDelta) * dMinSetpointFactor;
@@ -1590,7 +1592,7 @@ namespace FPVRacer.Flight {
                 }
                 if (PIDOutput < -0.05 && rcCommand[throttleAxis] > 1950f && !motorSaturated) {
                     govenorExpectedThrottleLimit = 1.0006f * govenorExpectedThrottleLimit;
-                    govenorExpectedThrottleLimit = Mathf.Max(govenorExpectedThrottleLimit, 1f);
+                    govenorExpectedThrottleLimit = Mathf.Min(govenorExpectedThrottleLimit, 1f);
                 }
                 PIDOutput = Mathf.Max(PIDOutput, 0f);
             }

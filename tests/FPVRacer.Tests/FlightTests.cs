@@ -134,6 +134,27 @@ namespace FPVRacer.Tests
         }
 
         [Fact]
+        public void ReferenceController_AnAxisWithoutDMinKeepsItsFullD()
+        {
+            // Pitch has D but no D-min; roll's dynamic D factor must not carry over to it.
+            float PitchOut(float dMinRoll)
+            {
+                FlightController fc = Sim.Controller();
+                fc.EnableReferenceProfile();
+                fc.dMinRoll = dMinRoll;
+                fc.dMinPitch = 0f;
+                fc.RebuildPIDs();
+                for (int i = 0; i < 40; i++)
+                {
+                    fc.SetInput(0f, 0f, 0f, 0.5f);
+                    fc.ProcessSubstep(new Vector3(0.05f * i, 0f, 0f), Sim.Dt);
+                }
+                return fc.PidOutPitch;
+            }
+            Assert.Equal(PitchOut(0f), PitchOut(25f), 5);
+        }
+
+        [Fact]
         public void RateConfig_SavedProfileIsAppliedAtStart()
         {
             string dir = Sim.TempDir();
@@ -216,7 +237,8 @@ namespace FPVRacer.Tests
             Assert.Equal(666.67f, fc.RateAt(1f, 1f, 0f, 0.7f), 1);
             Assert.Equal(-666.67f, fc.RateAt(-1f, 1f, 0f, 0.7f), 1);
             Assert.Equal(25f, fc.RateAt(0.5f, 1f, 1f, 0f), 3);
-            Assert.Equal(1072f, fc.RateAt(1f, 2.5f, 0f, 0f), 1);
+            // Above rcRate 2 the rate grows by 14.54 per unit, as in the reference controller.
+            Assert.Equal(1954f, fc.RateAt(1f, 2.5f, 0f, 0f), 1);
             fc.ratesType = RatesType.Actual;
             Assert.Equal(670f, fc.RateAt(1f, 0.07f, 0f, 0.67f), 2);
             Assert.Equal(185f, fc.RateAt(0.5f, 0.07f, 0f, 0.67f), 2);
@@ -228,7 +250,7 @@ namespace FPVRacer.Tests
         {
             FlightController fc = Sim.Controller();
             BetaflightDump.Result res = BetaflightDump.Apply(
-                "# diff\nset p_roll = 45 # tuned\nset rates_type = KISS\nset foo_bar = 1\nset vtx_band = 5\nset roll_rc_rate = 180\n", fc);
+                "# diff\nset name =\nset p_roll = 45 # tuned\nset rates_type = KISS\nset foo_bar = 1\nset vtx_band = 5\nset roll_rc_rate = 180\n", fc);
             Assert.Equal(2, res.applied);
             Assert.Equal(1, res.unknown);
             Assert.Equal(new[] { "rates_type=KISS", "vtx_band" }, res.unsupported);
