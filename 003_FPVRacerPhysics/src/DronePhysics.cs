@@ -590,13 +590,12 @@ namespace FPVRacer.Physics
                 if (Config.hardwarePhysics)
                     rHub -= Config.hardwareCenterOfMass;
                 ReferenceRotor rr = _referenceRotors[airframeIndex];
-                // Idle rotors are not stepped and keep their last state.
-                if (_duty[airframeIndex] > 0f)
-                    rr.Step(
+                // Idle rotors are stepped too, so they spin down and their thrust and current fall.
+                rr.Step(
                         ReferenceRotor.EscCommand(_duty[airframeIndex]),
                         ReferencePack.Voltage,
                         ReferencePack.Resistance,
-                        v + Vector3.Cross(state.angularVelocity, 2f * rHub),
+                        v + Vector3.Cross(state.angularVelocity, rHub),
                         state.orientation,
                         _referenceGroundFactor,
                         dt);

@@ -367,7 +367,7 @@ namespace FPVRacer.Physics
             _bladePhase += Omega * dt;
             // Keeps the phase bounded so float precision of the vibration angle does not degrade
             // over long runs.
-            if (_bladePhase > 2f * Mathf.PI) _bladePhase -= 2f * Mathf.PI;
+            if (_bladePhase > 2f * Mathf.PI) _bladePhase %= 2f * Mathf.PI;
             if (damageEnabled && Damage > 0f)
             {
                 float vibration = _dmgVibration * Damage * (Mathf.Abs(Thrust) + 0.3f);

@@ -77,6 +77,37 @@ namespace FPVRacer.Tests
         }
 
         [Fact]
+        public void ReferenceRotors_SeeTheHubVelocityAndSpinDownWhenIdle()
+        {
+            DroneConfig cfg = Airframe("reference");
+            // Steps the rotors from one held state; the command is cut to zero after cutAfter steps.
+            DronePhysics Hold(Vector3 velocity, Vector3 angularVelocity, int cutAfter)
+            {
+                var physics = new DronePhysics(cfg);
+                for (int i = 0; i < 400; i++)
+                {
+                    float command = i < cutAfter ? 0.5f : 0f;
+                    physics.SetMotorCommands(new[] { command, command, command, command }, Sim.Dt);
+                    physics.Simulate(new DroneState
+                    {
+                        position = Vector3.up * 10f, velocity = velocity,
+                        orientation = Quaternion.identity, angularVelocity = angularVelocity,
+                    }, Sim.Dt);
+                }
+                return physics;
+            }
+            // The hubs sit 0.0718 and 0.0717 m off the two axes, so a yaw rate of 40 rad/s moves
+            // each of them through the air as flying sideways at 40 * 0.1435 m/s does.
+            DronePhysics sideways = Hold(new Vector3(40f * 0.1435f, 0f, 0f), Vector3.zero, 400);
+            Assert.Equal(sideways.LastTotalThrust, Hold(Vector3.zero, new Vector3(0f, 40f, 0f), 400).LastTotalThrust, 3);
+
+            // Cut to zero, the rotors spin down to the motors' idle: thrust and current fall away.
+            DronePhysics cut = Hold(Vector3.zero, Vector3.zero, 200);
+            Assert.True(cut.LastTotalThrust < 0.02f * sideways.LastTotalThrust);
+            Assert.InRange(cut.TotalBatteryCurrent, 0f, 0.2f * sideways.TotalBatteryCurrent);
+        }
+
+        [Fact]
         public void RotorModel_GroundEffectAndWind()
         {
             DronePhysics free = Run(new DroneConfig(), 0.25f, 0.3f, out _);
