@@ -45,8 +45,9 @@ namespace FPVRacer.AssetEditor
 
         public static void Refresh()
         {
-            // Clear the cache before rescanning, so files replaced on disk are decoded again on
-            // their next lookup.
+            // Destroy and clear the cached textures before rescanning, so their memory is freed
+            // and files replaced on disk are decoded again on their next lookup.
+            foreach (Texture2D tex in cache.Values) UnityEngine.Object.Destroy(tex);
             cache.Clear();
             Scan();
         }

@@ -16,10 +16,10 @@ namespace FPVRacer.AssetEditor
             // Unity camera viewports.
             switch (kind)
             {
-                case WorkbenchViewportKind.Perspective: return new Rect(0f, 0.5f, 0.5f, 0.5f);
-                case WorkbenchViewportKind.Top: return new Rect(0.5f, 0.5f, 0.5f, 0.5f);
-                case WorkbenchViewportKind.Front: return new Rect(0f, 0f, 0.5f, 0.5f);
-                case WorkbenchViewportKind.Side: return new Rect(0.5f, 0f, 0.5f, 0.5f);
+                case WorkbenchViewportKind.Perspective: return new Rect(0f, 0f, 0.5f, 0.5f);
+                case WorkbenchViewportKind.Top: return new Rect(0.5f, 0f, 0.5f, 0.5f);
+                case WorkbenchViewportKind.Front: return new Rect(0f, 0.5f, 0.5f, 0.5f);
+                case WorkbenchViewportKind.Side: return new Rect(0.5f, 0.5f, 0.5f, 0.5f);
                 default: return new Rect(0f, 0f, 1f, 1f);
             }
         }

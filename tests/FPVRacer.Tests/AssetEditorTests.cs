@@ -56,19 +56,20 @@ namespace FPVRacer.Tests
         public void ViewportLayout_ResolvesEachQuarter()
         {
             var area = new Rect(100f, 50f, 800f, 600f);
-            Assert.Equal(WorkbenchViewportKind.Perspective, WorkbenchViewportLayout.Resolve(new Vector2(300f, 500f), area));
-            Assert.Equal(WorkbenchViewportKind.Top, WorkbenchViewportLayout.Resolve(new Vector2(700f, 500f), area));
-            Assert.Equal(WorkbenchViewportKind.Front, WorkbenchViewportLayout.Resolve(new Vector2(300f, 100f), area));
-            Assert.Equal(WorkbenchViewportKind.Side, WorkbenchViewportLayout.Resolve(new Vector2(700f, 100f), area));
+            // y grows upward: Front and Side are the upper row, Perspective and Top the lower.
+            Assert.Equal(WorkbenchViewportKind.Front, WorkbenchViewportLayout.Resolve(new Vector2(300f, 500f), area));
+            Assert.Equal(WorkbenchViewportKind.Side, WorkbenchViewportLayout.Resolve(new Vector2(700f, 500f), area));
+            Assert.Equal(WorkbenchViewportKind.Perspective, WorkbenchViewportLayout.Resolve(new Vector2(300f, 100f), area));
+            Assert.Equal(WorkbenchViewportKind.Top, WorkbenchViewportLayout.Resolve(new Vector2(700f, 100f), area));
             // The inner edges belong to the right and upper quarters; the outer right edge and
             // points outside fall back to Perspective.
-            Assert.Equal(WorkbenchViewportKind.Top, WorkbenchViewportLayout.Resolve(new Vector2(500f, 350f), area));
+            Assert.Equal(WorkbenchViewportKind.Side, WorkbenchViewportLayout.Resolve(new Vector2(500f, 350f), area));
             Assert.Equal(WorkbenchViewportKind.Perspective, WorkbenchViewportLayout.Resolve(new Vector2(900f, 100f), area));
             Assert.Equal(WorkbenchViewportKind.Perspective, WorkbenchViewportLayout.Resolve(new Vector2(0f, 0f), area));
 
             Rect top = WorkbenchViewportLayout.PixelRect(WorkbenchViewportKind.Top, area);
-            Assert.Equal(new Rect(500f, 350f, 400f, 300f), top);
-            Assert.Equal(new Rect(0.5f, 0.35f, 0.4f, 0.3f), WorkbenchViewportLayout.ToNormalizedScreenRect(top, 1000f, 1000f));
+            Assert.Equal(new Rect(500f, 50f, 400f, 300f), top);
+            Assert.Equal(new Rect(0.5f, 0.05f, 0.4f, 0.3f), WorkbenchViewportLayout.ToNormalizedScreenRect(top, 1000f, 1000f));
         }
     }
 }
