@@ -819,8 +819,8 @@ namespace FPVRacer.Flight
     /// </summary>
     public sealed class Pt3Filter
     {
-        float a, b, c;
-        public void Reset() { a = b = c = 0f; }
+        float _s1, _s2, _s3;
+        public void Reset() { _s1 = _s2 = _s3 = 0f; }
 
         public float Apply(float input, float cutoff, float dt)
         {
@@ -828,10 +828,10 @@ namespace FPVRacer.Flight
             // and freezes the output, and after Reset the output climbs from 0.
             float rc = 2f * Mathf.PI * cutoff * 1.9614592f * dt;
             float alpha = rc / (1f + rc);
-            a += alpha * (input - a);
-            b += alpha * (a - b);
-            c += alpha * (b - c);
-            return c;
+            _s1 += alpha * (input - _s1);
+            _s2 += alpha * (_s1 - _s2);
+            _s3 += alpha * (_s2 - _s3);
+            return _s3;
         }
     }
 }
