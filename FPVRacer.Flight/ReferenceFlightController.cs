@@ -82,11 +82,11 @@ namespace FPVRacer.Flight {
 
         /// Motor outputs normalised 0..1, filled by Step() every tick.
         private readonly float[] output = new float[4];
-        private readonly FPVRacer.Flight.Pt3Filter[] hardwareRc = new FPVRacer.Flight.Pt3Filter[] {
-            new FPVRacer.Flight.Pt3Filter(),
-            new FPVRacer.Flight.Pt3Filter(),
-            new FPVRacer.Flight.Pt3Filter(),
-            new FPVRacer.Flight.Pt3Filter(),
+        private readonly Pt3Filter[] hardwareRc = new Pt3Filter[] {
+            new Pt3Filter(),
+            new Pt3Filter(),
+            new Pt3Filter(),
+            new Pt3Filter(),
         };
         private readonly FlightController settings;
         /// <summary>Simulated elapsed seconds, advanced by StepDt each Step().</summary>
@@ -346,7 +346,7 @@ namespace FPVRacer.Flight {
         public float govenorExpectedThrottleLimit = 1f;
         public float govenor_idle_rpm = 170f;
         public bool rpm_linearization = true;
-        private float averagingFilterK = (float)6;
+        private float averagingFilterK = 6f;
         private const int MAX_RC_CHANNEL = 8;
 
         public ReferenceFlightController(FlightController settings) {
@@ -565,7 +565,7 @@ namespace FPVRacer.Flight {
                 pidCoefficient[axis].Kf = Kf[axis];
                 // DMin / D is the resting share of D. A D of zero gives 0, which leaves the
                 // dynamic scaling off for that axis.
-                dMinPercent[axis] = (float)pid.pid[axis].D > 0f ? (float)pid.pid[axis].DMin / (float)pid.pid[axis].D : 0f;
+                dMinPercent[axis] = pid.pid[axis].D > 0f ? (float)pid.pid[axis].DMin / pid.pid[axis].D : 0f;
             }
             float tpaFactor = getThrottlePidAttenuation();
             float tpaFactorP = tpaFactor;
@@ -700,7 +700,7 @@ namespace FPVRacer.Flight {
             if (featureEnabled((uint)Feature.FEATURE_3D)) {
                 disarmMotorOutput = flight3D.neutral3d;
                 motorOutputLow = PWM_RANGE_MIN;
-                motorOutputHigh = (float)motorRuntime.maxthrottle;
+                motorOutputHigh = motorRuntime.maxthrottle;
                 deadbandMotor3dHigh = flight3D.deadband3d_high;
                 deadbandMotor3dLow = flight3D.deadband3d_low;
                 rcCommand3dDeadBandLow = (long)rxConfig.midrc - flight3D.deadband3d_throttle;
@@ -708,12 +708,12 @@ namespace FPVRacer.Flight {
                 rcCommandThrottleRange3dLow = rcCommand3dDeadBandLow - PWM_RANGE_MIN;
                 rcCommandThrottleRange3dHigh = 2000f - rcCommand3dDeadBandHigh;
             } else {
-                disarmMotorOutput = (float)motorRuntime.mincommand;
-                motorOutputLow = (float)motorRuntime.minthrottle;
-                motorOutputHigh = (float)motorRuntime.maxthrottle;
+                disarmMotorOutput = motorRuntime.mincommand;
+                motorOutputLow = motorRuntime.minthrottle;
+                motorOutputHigh = motorRuntime.maxthrottle;
             }
             // 2000 - mincheck 1050 = 950, the input span for non-3D throttle.
-            rcCommandThrottleRange = (float)(2000u - rxConfig.mincheck);
+            rcCommandThrottleRange = 2000u - rxConfig.mincheck;
         }
 
         private void calculateThrottleAndCurrentMotorEndpoints() {
@@ -748,7 +748,7 @@ namespace FPVRacer.Flight {
                     currentThrottleInputRange = rcCommandThrottleRange3dHigh;
                 }
             } else {
-                mixerThrottle = rcCommand[throttleAxis] - (float)rxConfig.mincheck;
+                mixerThrottle = rcCommand[throttleAxis] - rxConfig.mincheck;
                 currentThrottleInputRange = rcCommandThrottleRange;
                 motorRangeMin = motorOutputLow;
                 motorRangeMax = motorOutputHigh;
@@ -898,7 +898,7 @@ namespace FPVRacer.Flight {
             // Attitude and trim are in tenths of a degree. Full stick asks for 55°; at a tilt of
             // 200 (20°) the error is 35°, and ANGLE gives 35 * 5 = 175 deg/s. axis must be 0 or 1,
             // because trim has two entries.
-            float errorAngle = Mathf.Clamp((float)pid.levelAngleLimit * getRcDeflection(axis), -(float)pid.levelAngleLimit, (float)pid.levelAngleLimit)
+            float errorAngle = Mathf.Clamp(pid.levelAngleLimit * getRcDeflection(axis), -(float)pid.levelAngleLimit, pid.levelAngleLimit)
                                - (attitude.angles[axis] - angCfg.angles[axis]) / 10f;
             if (flightMode(FlightMode.ANGLE_MODE)) {
                 //ANGLE mode - control is angle based
@@ -926,47 +926,47 @@ namespace FPVRacer.Flight {
             for (int axis = rollAxis; axis <= yawAxis; axis++) {
                 // This uses the same scaling as parseInput, so both agree. Kf is set only in
                 // parseInput.
-                Kp[axis] = ANGLE_ATTITUDE_SMOOTHING * (float)pid.pid[axis].P;
-                Ki[axis] = ANGLE_STABILIZING_INTENSITY * (float)pid.pid[axis].I;
-                Kd[axis] = RATE_STABILIZING_INTENSITY * (float)pid.pid[axis].D;
+                Kp[axis] = ANGLE_ATTITUDE_SMOOTHING * pid.pid[axis].P;
+                Ki[axis] = ANGLE_STABILIZING_INTENSITY * pid.pid[axis].I;
+                Kd[axis] = RATE_STABILIZING_INTENSITY * pid.pid[axis].D;
             }
-            dtermSetpointWeight = (float)pid.dtermSetpointWeight / 127f;
+            dtermSetpointWeight = pid.dtermSetpointWeight / 127f;
             // These match the constants parseInput writes (75 gives 1.333, 125 / 127 gives 0.984).
             // A ratio of 0 gives infinity, because this is float division.
-            relaxFactor = 1f / ((float)pid.setpointRelaxRatio / 100f);
-            levelGain = (float)pid.pid[(int)PidIndex.PID_LEVEL].P / 10f;
-            horizonGain = (float)pid.pid[(int)PidIndex.PID_LEVEL].I / 10f;
-            horizonTransition = (float)pid.pid[(int)PidIndex.PID_LEVEL].D;
+            relaxFactor = 1f / (pid.setpointRelaxRatio / 100f);
+            levelGain = pid.pid[(int)PidIndex.PID_LEVEL].P / 10f;
+            horizonGain = pid.pid[(int)PidIndex.PID_LEVEL].I / 10f;
+            horizonTransition = pid.pid[(int)PidIndex.PID_LEVEL].D;
             horizonTiltExpertMode = pid.horizonTiltExpertMode;
             // These unsigned subtractions need horizonTiltEffect ≤ 100 (≤ 175 for the cutoff), or
             // they wrap. The value 75 gives 180° and 0.25.
-            horizonCutoffDegrees = (float)(175u - pid.horizonTiltEffect) * 1.8f;
-            horizonFactorRatio = (float)(100u - pid.horizonTiltEffect) * 0.01f;
+            horizonCutoffDegrees = (175u - pid.horizonTiltEffect) * 1.8f;
+            horizonFactorRatio = (100u - pid.horizonTiltEffect) * 0.01f;
             // A rateAccelLimit of 0 leaves roll and pitch unlimited, because pidController limits
             // only above 0. Yaw gets 100 * 100 * 0.0025 = 25 deg/s per tick.
-            maxVelocity[rollAxis] = maxVelocity[pitchAxis] = (float)pid.rateAccelLimit * 100f * StepDt;
-            maxVelocity[yawAxis] = (float)(pid.yawRateAccelLimit * 100u) * StepDt;
-            float itermWindupPoint = (float)pid.itermWindupPointPercent / 100f;
+            maxVelocity[rollAxis] = maxVelocity[pitchAxis] = pid.rateAccelLimit * 100f * StepDt;
+            maxVelocity[yawAxis] = pid.yawRateAccelLimit * 100u * StepDt;
+            float itermWindupPoint = pid.itermWindupPointPercent / 100f;
             // A 50% windup point gives 2; 100% would divide by zero.
             itermWindupPointInv = 1f / (1f - itermWindupPoint);
             crashTimeLimitUs = (int)pid.crashTime * MIN_RCU;
             crashTimeDelayUs = (int)pid.crashDelay * MIN_RCU;
             crashRecoveryAngleDeciDegrees = (int)pid.crashRecoveryAngle * 19;
-            crashRecoveryRate = (float)pid.crashRecoveryRate;
-            crashGyroThreshold = (float)pid.crashGThreshold;
-            crashDtermThreshold = (float)pid.crashDThreshold;
-            crashSetpointThreshold = (float)pid.crashSetpointThreshold;
-            crashLimitYaw = (float)pid.crashLimitYaw;
-            itermLimit = (float)pid.itermLimit;
+            crashRecoveryRate = pid.crashRecoveryRate;
+            crashGyroThreshold = pid.crashGThreshold;
+            crashDtermThreshold = pid.crashDThreshold;
+            crashSetpointThreshold = pid.crashSetpointThreshold;
+            crashLimitYaw = pid.crashLimitYaw;
+            itermLimit = pid.itermLimit;
         }
 
         /// <summary>
         /// Full stick with rcRates 100 and rates 70 gives 2000 * 0.1 / (1 - 0.7) = 666.7 deg/s.
         /// </summary>
         private float applyKissRates(int axis, float rcCommandf, float rcCommandfAbs) {
-            float kissExpo = (float)controlRateConfig.rcExpo[axis] / 100f;
-            float kissRpyUseRates = 1f / Mathf.Clamp(1f - rcCommandfAbs * ((float)controlRateConfig.rates[axis] / 100f), 0.01f, 1f);
-            float kissRcCommandf = (Mathf.Pow(rcCommandf, 3f) * kissExpo + rcCommandf * (1f - kissExpo)) * ((float)controlRateConfig.rcRates[axis] / PWM_RANGE_MIN);
+            float kissExpo = controlRateConfig.rcExpo[axis] / 100f;
+            float kissRpyUseRates = 1f / Mathf.Clamp(1f - rcCommandfAbs * (controlRateConfig.rates[axis] / 100f), 0.01f, 1f);
+            float kissRcCommandf = (Mathf.Pow(rcCommandf, 3f) * kissExpo + rcCommandf * (1f - kissExpo)) * (controlRateConfig.rcRates[axis] / PWM_RANGE_MIN);
             return Mathf.Clamp(2000f * kissRpyUseRates * kissRcCommandf, -maxRateLimit, maxRateLimit);
         }
 
@@ -983,10 +983,10 @@ namespace FPVRacer.Flight {
         /// centre slope.
         /// </summary>
         private float applyActualRates(int axis, float rcCommandf, float rcCommandfAbs) {
-            float expof = (float)controlRateConfig.rcExpo[axis] / 100f;
+            float expof = controlRateConfig.rcExpo[axis] / 100f;
             expof = rcCommandfAbs * (Mathf.Pow(rcCommandf, 5f) * expof + rcCommandf * (1f - expof));
-            float centerSensitivity = (float)controlRateConfig.rcRates[axis] * 1f;
-            float stickMovement = Mathf.Max(0f, (float)controlRateConfig.rates[axis] * 1f - centerSensitivity);
+            float centerSensitivity = controlRateConfig.rcRates[axis];
+            float stickMovement = Mathf.Max(0f, controlRateConfig.rates[axis] - centerSensitivity);
             return rcCommandf * centerSensitivity + stickMovement * expof;
         }
 
@@ -995,8 +995,8 @@ namespace FPVRacer.Flight {
         /// 170.
         /// </summary>
         private float applyRaceFlightRates(int axis, float rcCommandf, float rcCommandfAbs) {
-            rcCommandf = (1f + 0.01f * ((float)controlRateConfig.rcExpo[axis] / 1f) * (rcCommandf * rcCommandf - 1f)) * rcCommandf;
-            return 1f * ((float)controlRateConfig.rcRates[axis] / 1f) * rcCommandf * (1f + rcCommandfAbs * ((float)controlRateConfig.rates[axis] / 1f) * 0.01f);
+            rcCommandf = (1f + 0.01f * controlRateConfig.rcExpo[axis] * (rcCommandf * rcCommandf - 1f)) * rcCommandf;
+            return controlRateConfig.rcRates[axis] * rcCommandf * (1f + rcCommandfAbs * controlRateConfig.rates[axis] * 0.01f);
         }
 
         public void init() {
@@ -1023,9 +1023,9 @@ namespace FPVRacer.Flight {
         /// rcRates the curve is linear, so rcRates 100 gives 200 deg/s at full stick.
         /// </summary>
         private float applyQuickRates(int axis, float rcCommandf, float rcCommandfAbs) {
-            float rcRate = (float)(controlRateConfig.rcRates[axis] * 2u);
-            float maxDps = Mathf.Max((float)controlRateConfig.rates[axis], rcRate);
-            float expof = (float)controlRateConfig.rcExpo[axis] / 100f;
+            float rcRate = controlRateConfig.rcRates[axis] * 2u;
+            float maxDps = Mathf.Max(controlRateConfig.rates[axis], rcRate);
+            float expof = controlRateConfig.rcExpo[axis] / 100f;
             float superFactorConfig = (maxDps / rcRate - 1f) / (maxDps / rcRate);
             float curve = Mathf.Pow(rcCommandfAbs, 3f) * expof + rcCommandfAbs * (1f - expof);
             float superFactor = 1f / Mathf.Clamp(1f - curve * superFactorConfig, 0.01f, 1f);
@@ -1154,8 +1154,8 @@ namespace FPVRacer.Flight {
         public void scaleRcCommandToFpvCamAngle() {
             if (lastFpvCamAngleDegrees != rxConfig.fpvCamAngleDegrees) {
                 lastFpvCamAngleDegrees = rxConfig.fpvCamAngleDegrees;
-                fpvCamAngleCos = Mathf.Cos((float)rxConfig.fpvCamAngleDegrees * 0.01745f);
-                fpvCamAngleSin = Mathf.Sin((float)rxConfig.fpvCamAngleDegrees * 0.01745f);
+                fpvCamAngleCos = Mathf.Cos(rxConfig.fpvCamAngleDegrees * 0.01745f);
+                fpvCamAngleSin = Mathf.Sin(rxConfig.fpvCamAngleDegrees * 0.01745f);
             }
 
             float roll = setpointRate[0];
@@ -1238,7 +1238,7 @@ namespace FPVRacer.Flight {
 
             if (Mathf.Abs(rcCommandSpeed) > throttleThreshold) {
                 itermAccelerator = itermMulti;
-                setItermAccelerator((float)pidProfile.itermAcceleratorGain * 0.01f);
+                setItermAccelerator(pidProfile.itermAcceleratorGain * 0.01f);
             } else {
                 setItermAccelerator(1f);
             }
@@ -1341,7 +1341,7 @@ namespace FPVRacer.Flight {
             if (isRXDataNew || updatedChannel != 0u) {
                 uint maxUpdatedAxis = isRXDataNew
                     ? (uint)yawAxis
-                    : (uint)Mathf.Min((float)updatedChannel, (float)(uint)yawAxis);
+                    : (uint)Mathf.Min((float)updatedChannel, (float)yawAxis);
                 for (int axis = rollAxis; axis <= maxUpdatedAxis; axis++) {
                     calculateSetpointRate(axis);
                 }
@@ -1401,11 +1401,11 @@ namespace FPVRacer.Flight {
         /// </summary>
         private float applyBetaflightRates(int axis, float rcCommandf, float rcCommandfAbs) {
             if (controlRateConfig.rcExpo[axis] != 0u) {
-                float expof = (float)controlRateConfig.rcExpo[axis] / 100f;
+                float expof = controlRateConfig.rcExpo[axis] / 100f;
                 rcCommandf = rcCommandf * Mathf.Pow(rcCommandfAbs, 3f) * expof + rcCommandf * (1f - expof);
             }
 
-            float rcRate = (float)controlRateConfig.rcRates[axis] / 100f;
+            float rcRate = controlRateConfig.rcRates[axis] / 100f;
             // Above 2.0, rcRate grows by 14.54 per unit, so 2.1 becomes 3.554.
             if (rcRate > 2f) {
                 rcRate += rcRateIncremental * (rcRate - 2f);
@@ -1413,7 +1413,7 @@ namespace FPVRacer.Flight {
 
             float angleRate = 200f * rcRate * rcCommandf;
             if (controlRateConfig.rates[axis] != 0u) {
-                float rcSuperfactor = 1f / Mathf.Clamp(1f - rcCommandfAbs * ((float)controlRateConfig.rates[axis] / 100f), 0.01f, 1f);
+                float rcSuperfactor = 1f / Mathf.Clamp(1f - rcCommandfAbs * (controlRateConfig.rates[axis] / 100f), 0.01f, 1f);
                 angleRate *= rcSuperfactor;
             }
 
@@ -1444,12 +1444,12 @@ namespace FPVRacer.Flight {
                 float f = axis == 0 ? settings.rollF : axis == 1 ? settings.pitchF : settings.yawF;
                 coefficient.F = (uint)f;
                 pidProfile.pid[axis] = coefficient;
-                Kp[axis] = ANGLE_ATTITUDE_SMOOTHING * (float)coefficient.P;
-                Ki[axis] = ANGLE_STABILIZING_INTENSITY * (float)coefficient.I;
-                Kd[axis] = RATE_STABILIZING_INTENSITY * (float)coefficient.D;
+                Kp[axis] = ANGLE_ATTITUDE_SMOOTHING * coefficient.P;
+                Ki[axis] = ANGLE_STABILIZING_INTENSITY * coefficient.I;
+                Kd[axis] = RATE_STABILIZING_INTENSITY * coefficient.D;
                 // Kf carries an extra / 100, so F 100 gives 0.013754.
-                Kf[axis] = FEEDFORWARD_INTENSITY * (float)coefficient.F / 100f;
-                Kdm[axis] = (float)coefficient.DMin;
+                Kf[axis] = FEEDFORWARD_INTENSITY * coefficient.F / 100f;
+                Kdm[axis] = coefficient.DMin;
 
                 float rcRate = axis == 0 ? settings.rcRateRoll : axis == 1 ? settings.rcRatePitch : settings.rcRateYaw;
                 // Rate settings are stored ×100 and rounded, so rcRate 1.0 becomes 100; the rate
@@ -1572,7 +1572,7 @@ namespace FPVRacer.Flight {
             float pTerm = rpmError * govenorPGain;
             float dTerm = (rpmError - govenorPreviousSmoothedRPMError) * govenorDGain;
             if (rpm_linearization) {
-                if (throttleFraction < (float)motorRuntime.digitalIdleOffsetValue / 10000f) {
+                if (throttleFraction < motorRuntime.digitalIdleOffsetValue / 10000f) {
                     govenorI *= 0.9756098f;
                 } else if (!motorSaturated) {
                     govenorI += rpmError * govenorIGain;
