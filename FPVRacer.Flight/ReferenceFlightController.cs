@@ -120,10 +120,10 @@ namespace FPVRacer.Flight {
 
         public bool armed;
 
-        private const float ANGLE_ATTITUDE_SMOOTHING = 0.032029f;
-        private const float ANGLE_STABILIZING_INTENSITY = 0.244381f;
-        private const float RATE_STABILIZING_INTENSITY = 0.000529f;
-        private const float FEEDFORWARD_INTENSITY = 0.013754f;
+        private const float PTERM_SCALE = 0.032029f;
+        private const float ITERM_SCALE = 0.244381f;
+        private const float DTERM_SCALE = 0.000529f;
+        private const float FEEDFORWARD_SCALE = 0.013754f;
         private const int THROTTLE_LOOKUP_LENGTH = 12;
         private const int MIN_RCU = 1000;
         private const int MAX_RCU = 2000;
@@ -926,9 +926,9 @@ namespace FPVRacer.Flight {
             for (int axis = rollAxis; axis <= yawAxis; axis++) {
                 // This uses the same scaling as parseInput, so both agree. Kf is set only in
                 // parseInput.
-                Kp[axis] = ANGLE_ATTITUDE_SMOOTHING * pid.pid[axis].P;
-                Ki[axis] = ANGLE_STABILIZING_INTENSITY * pid.pid[axis].I;
-                Kd[axis] = RATE_STABILIZING_INTENSITY * pid.pid[axis].D;
+                Kp[axis] = PTERM_SCALE * pid.pid[axis].P;
+                Ki[axis] = ITERM_SCALE * pid.pid[axis].I;
+                Kd[axis] = DTERM_SCALE * pid.pid[axis].D;
             }
             dtermSetpointWeight = pid.dtermSetpointWeight / 127f;
             // These match the constants parseInput writes (75 gives 1.333, 125 / 127 gives 0.984).
@@ -1444,11 +1444,11 @@ namespace FPVRacer.Flight {
                 float f = axis == 0 ? settings.rollF : axis == 1 ? settings.pitchF : settings.yawF;
                 coefficient.F = (uint)f;
                 pidProfile.pid[axis] = coefficient;
-                Kp[axis] = ANGLE_ATTITUDE_SMOOTHING * coefficient.P;
-                Ki[axis] = ANGLE_STABILIZING_INTENSITY * coefficient.I;
-                Kd[axis] = RATE_STABILIZING_INTENSITY * coefficient.D;
+                Kp[axis] = PTERM_SCALE * coefficient.P;
+                Ki[axis] = ITERM_SCALE * coefficient.I;
+                Kd[axis] = DTERM_SCALE * coefficient.D;
                 // Kf carries an extra / 100, so F 100 gives 0.013754.
-                Kf[axis] = FEEDFORWARD_INTENSITY * coefficient.F / 100f;
+                Kf[axis] = FEEDFORWARD_SCALE * coefficient.F / 100f;
                 Kdm[axis] = coefficient.DMin;
 
                 float rcRate = axis == 0 ? settings.rcRateRoll : axis == 1 ? settings.rcRatePitch : settings.rcRateYaw;
