@@ -81,7 +81,7 @@ namespace FPVRacer.Flight {
         }
 
         /// Motor outputs normalised 0..1, filled by Step() every tick.
-        private readonly float[] output = new float[4];
+        private readonly float[] output = new float[MOTOR_COUNT];
         private readonly Pt3Filter[] hardwareRc = new Pt3Filter[] {
             new Pt3Filter(),
             new Pt3Filter(),
@@ -274,8 +274,8 @@ namespace FPVRacer.Flight {
         private float[] maxVelocity = new float[3];
         private bool pidStabilisationEnabled = true;
         private float maxRpmScale = 100f;
-        private int[] lookupThrottleRC = new int[12];
-        public volatile int[] motor = new int[4];
+        private int[] lookupThrottleRC = new int[THROTTLE_LOOKUP_LENGTH];
+        public volatile int[] motor = new int[MOTOR_COUNT];
         private int pitchAxis = 1;
         private int yawAxis = 2;
         private int throttleAxis = 3;
@@ -310,7 +310,7 @@ namespace FPVRacer.Flight {
         private float[] rotationAngle = new float[3];
         private float[] rotationBuffer = new float[3];
         private float degreesToRadians = 0.017453292f;
-        private float[] motorMix = new float[4];
+        private float[] motorMix = new float[MOTOR_COUNT];
         private float[] errorGyroIf = new float[3];
         private RxRuntimeState_t rxRuntime = new RxRuntimeState_t();
         private float[] lastRcCommand = new float[4];
@@ -320,7 +320,7 @@ namespace FPVRacer.Flight {
         private float maxRateLimit = 1998;
         private float rcRateIncremental = 14.54f;
         private float fpvCamAngleCos = 1f;
-        private int[] throttleBuffer = new int[20];
+        private int[] throttleBuffer = new int[THROTTLE_BUFFER_MAX];
         public bool antiGravity = true;
         public int throttleVelocityThreshold = 350;
         public float itermMulti = 3.5f;
@@ -351,7 +351,7 @@ namespace FPVRacer.Flight {
 
         public ReferenceFlightController(FlightController settings) {
             this.settings = settings;
-            motorTables = new int[4];
+            motorTables = new int[MOTOR_COUNT];
             // This must run before init(), which copies minthrottle into the runtime. An
             // idleThrottle of 0.05 gives 1050.
             setMinThrottle(settings.HardwareProfile ? (uint)(PWM_RANGE_MIN + PWM_RANGE_MIN * settings.idleThrottle) : (uint)MINTHROTTLE);
@@ -1564,7 +1564,7 @@ namespace FPVRacer.Flight {
                     motorSaturated = true;
                 }
             }
-            averageRPM /= 4f;
+            averageRPM /= MOTOR_COUNT;
             // govenorDelayK blends the new average into the smoothed RPM; initGovenor sets it to 2
             // / 6 = 0.333.
             averageRPM_smoothed = govenorPreviousSmoothedRPM + govenorDelayK * (averageRPM - govenorPreviousSmoothedRPM);
@@ -1748,7 +1748,7 @@ namespace FPVRacer.Flight {
             public uint rxMinUsec;
             public uint rxMaxUsec;
             public uint maxAuxChannel;
-            public uint[] rcmap = new uint[8];
+            public uint[] rcmap = new uint[MAX_RC_CHANNEL];
         }
 
         private class RcControlsConfig_t {
