@@ -258,8 +258,8 @@ namespace FPVRacer.Physics
 
             float w = airVelBody.y;
             float u = airVelBody.x;
-            float p = airVelBody.z;
-            float vAxNorm = Mathf.Sqrt(u * u + p * p);
+            float v = airVelBody.z;
+            float vInPlane = Mathf.Sqrt(u * u + v * v);
 
             // Advance ratio is clamped so the linear thrust-coefficient fit is never used far
             // outside its range.
@@ -283,12 +283,12 @@ namespace FPVRacer.Physics
             // per frame (no convergence loop).
             for (int iter = 0; iter < 5; iter++)
             {
-                float uEffective = w + vi;
-                float vInduced = Mathf.Sqrt(
-                    vAxNorm * vAxNorm + uEffective * uEffective);
+                float axialFlow = w + vi;
+                float resultantFlow = Mathf.Sqrt(
+                    vInPlane * vInPlane + axialFlow * axialFlow);
                 float viNext = thrustForwardForInflow
                     / (2f * rho * _diskArea
-                       * Mathf.Max(vInduced, viFloorForModel));
+                       * Mathf.Max(resultantFlow, viFloorForModel));
                 // Half-step damping makes the five iterations converge instead of oscillating; the
                 // result is bounded to 0..2.5 times hover inflow.
                 vi = Mathf.Clamp(0.5f * vi + 0.5f * viNext, 0f, viMax);
@@ -317,7 +317,7 @@ namespace FPVRacer.Physics
                 // 0.5 in that ratio.
                 float coreOffset = (vrsArgument - 1f) / 0.5f;
                 vrsFactor = Mathf.Exp(-coreOffset * coreOffset);
-                float lateralOffset = vAxNorm / Mathf.Max(1.5f * viHover, 0.5f);
+                float lateralOffset = vInPlane / Mathf.Max(1.5f * viHover, 0.5f);
                 vrsFactor *= 1f / (1f + lateralOffset * lateralOffset);
             }
             VrsFactor = vrsFactor;
@@ -332,9 +332,9 @@ namespace FPVRacer.Physics
                 float ratio = _igeRadius / (4f * sourceHeight);
                 float fieldScale = 1f / Mathf.Max(
                     1f - ratio * ratio, 0.55f);
-                float verticalInduced = vAxNorm
+                float lateralRatio = vInPlane
                     / Mathf.Max(2f * viHover, 0.5f);
-                float response = 1f / (1f + verticalInduced * verticalInduced);
+                float response = 1f / (1f + lateralRatio * lateralRatio);
                 GroundEffect = Mathf.Clamp(
                     1f + (fieldScale - 1f) * response, 1f, 1.35f);
             }
@@ -343,21 +343,19 @@ namespace FPVRacer.Physics
 
             // Induced drag torque from the axial inflow plus profile drag
             // that is quadratic in rotor speed.
-            float thrustForward = Thrust;
             float overspeed = Mathf.Min(
-                vAxNorm / Mathf.Max(Mathf.Abs(Omega) * _radius, 1f), 1f);
+                vInPlane / Mathf.Max(Mathf.Abs(Omega) * _radius, 1f), 1f);
             float profile = _cqProfile * rhoN * _d5 * (1f + 4.6f * overspeed * overspeed);
             if (damageEnabled && Damage > 0f) profile *= 1f + _dmgDragGain * Damage;
-            AeroTorque = thrustForward * Mathf.Max(0f, w + _inducedFactor * _vi) / Mathf.Max(Omega, 40f)
+            AeroTorque = Thrust * Mathf.Max(0f, w + _inducedFactor * _vi) / Mathf.Max(Omega, 40f)
                 + profile;
 
             // Edgewise drag opposes the in-plane airflow.
-            if (vAxNorm > 0.001f)
+            if (vInPlane > 0.001f)
             {
-                float chEdge = _chEdge;
-                float drag = chEdge * rho * _diskArea * (Mathf.Abs(Omega) * _radius) * vAxNorm;
-                float invNorm = 1f / vAxNorm;
-                InPlaneForce = new Vector3(-drag * u * invNorm, 0f, -drag * p * invNorm);
+                float drag = _chEdge * rho * _diskArea * (Mathf.Abs(Omega) * _radius) * vInPlane;
+                float invNorm = 1f / vInPlane;
+                InPlaneForce = new Vector3(-drag * u * invNorm, 0f, -drag * v * invNorm);
                 AeroTorque += drag * _radius * 0.1f;
             }
             else
@@ -379,9 +377,9 @@ namespace FPVRacer.Physics
 
             // duty is the ESC throttle in 0..1.
             float dutyMag = Mathf.Clamp01(duty);
-            float sym = Mathf.Max(packVolts, 0f);
+            float supplyVolts = Mathf.Max(packVolts, 0f);
 
-            float vApplied = dutyMag * sym;
+            float vApplied = dutyMag * supplyVolts;
             float vEmf = Omega * _kt;
             float phaseCurrentRaw = (vApplied - vEmf) / _rm;
             PhaseCurrent = Mathf.Clamp(phaseCurrentRaw, -_iMax, _iMax);
@@ -389,8 +387,8 @@ namespace FPVRacer.Physics
             // When the current limiter saturates, report the duty actually
             // needed for the limited current.
             EffectiveDuty = dutyMag;
-            if (sym > 0.001f)
-                EffectiveDuty = Mathf.Clamp((vEmf + PhaseCurrent * _rm) / sym, 0f, dutyMag);
+            if (supplyVolts > 0.001f)
+                EffectiveDuty = Mathf.Clamp((vEmf + PhaseCurrent * _rm) / supplyVolts, 0f, dutyMag);
 
             // Semi-implicit spool-up:
             // net = Kt*I - Kt*I0*tanh(Omega/60) - CQD.
@@ -418,7 +416,7 @@ namespace FPVRacer.Physics
             if (damageEnabled)
             {
                 float heat = PhaseCurrent * PhaseCurrent * _rm;
-                float speed = Mathf.Sqrt(vAxNorm * vAxNorm + w * w);
+                float speed = Mathf.Sqrt(vInPlane * vInPlane + w * w);
                 float cooling = (_coolBaseWPerC + _coolAirWPerC * speed)
                     * (WindingTempC - _ambientTempC);
                 WindingTempC += dt * (heat - cooling) / _thermalMass;
