@@ -359,10 +359,10 @@ namespace FPVRacer.Physics
                                  + _rotors[2].InducedVelocity + _rotors[3].InducedVelocity);
             // Wake lag time constant equals the prop radius divided by the mean wash, clamped to
             // 5..100 ms. A 5.1-inch prop at 10 m/s gives 0.0648/10, about 6.5 ms.
-            float hoverV = Mathf.Clamp(Config.propDiameterInches * 0.0254f * 0.5f / Mathf.Max(vMean, 1.0f),
-                                       0.005f, 0.1f);
+            float wakeTau = Mathf.Clamp(Config.propDiameterInches * 0.0254f * 0.5f / Mathf.Max(vMean, 1.0f),
+                                        0.005f, 0.1f);
             // Blend factor 1-exp(-dt/tau) makes the lag independent of the tick rate.
-            _wakeDirWorld = Vector3.Slerp(_wakeDirWorld, thrustDirWorld, 1f - Mathf.Exp(-dt / hoverV)).normalized;
+            _wakeDirWorld = Vector3.Slerp(_wakeDirWorld, thrustDirWorld, 1f - Mathf.Exp(-dt / wakeTau)).normalized;
             Vector3 wakeDirBody = invRot * _wakeDirWorld;
             // Alignment of the lagged wake with body-down, clamped to [0..1].
             WakeAlignment = Mathf.Clamp01(Vector3.Dot(wakeDirBody, Vector3.down));
@@ -374,7 +374,7 @@ namespace FPVRacer.Physics
             float currentSum = 0f;
             float maxVrs = 0f;
             float maxGe = 1f;
-            float reactionZ = 0f;
+            float rotorMomentumY = 0f;
 
             // Compute all 4 rotors: forces and torques.
             // Force/torque computation is then used by RK4 for integration.
@@ -399,7 +399,7 @@ namespace FPVRacer.Physics
                 // rotor inertia.
                 totalTorque.y += rm.SpinSign * (rm.AeroTorque + Config.rotorInertia * rm.OmegaDot);
                 // Summed rotor angular momentum about body Y, used for the gyroscopic term below.
-                reactionZ += -rm.SpinSign * Config.rotorInertia * rm.Omega;
+                rotorMomentumY += -rm.SpinSign * Config.rotorInertia * rm.Omega;
 
                 thrustSum += rm.Thrust;
                 currentSum += rm.BatteryCurrent;
@@ -414,9 +414,9 @@ namespace FPVRacer.Physics
             MaxGroundEffect = maxGe;
 
             // Gyroscopic term of the spinning rotors' angular momentum.
-            Vector3 reactionMoment = new Vector3(0, reactionZ, 0);
+            Vector3 rotorMomentum = new Vector3(0, rotorMomentumY, 0);
             // Precession of the spinning props: τ = -ω × H.
-            totalTorque -= Vector3.Cross(w, reactionMoment);
+            totalTorque -= Vector3.Cross(w, rotorMomentum);
             // Must run after the rotor sum and before the propwash term, so reverse thrust is
             // included in the captured wrench.
             AddReverseThrust(ref totalForce, ref totalTorque, state.orientation, w);
@@ -431,15 +431,14 @@ namespace FPVRacer.Physics
             // Scale in N·m: weight times arm. The 0.003 strength on a ~0.5 kg quad gives roughly
             // 0.003·4.9·0.095 ≈ 1.4 mN·m per unit of noise.
             float pwScale = Config.mass * 9.81f * Config.gravityScale * Config.armLength;
-            Vector3 ptg = new Vector3(
+            Vector3 propwashTorque = new Vector3(
                 _pwNoiseX * effStrength * pwScale,
                 0f,
                 _pwNoiseZ * effStrength * pwScale);
-            LastPropwashTorque = ptg;
-            totalTorque += ptg;
+            LastPropwashTorque = propwashTorque;
+            totalTorque += propwashTorque;
             // Integrate via RK4 (Runge-Kutta 4th order) - much more stable than Euler
             // for rapidly changing rotational dynamics.
-            Vector3 capF = totalForce, capT = totalTorque; // captured for closure
             Vector3 wind = Wind;
             float mass = Config.mass, cdaX = Config.frameCdALateral, cdaY = Config.frameCdAVertical;
             float cdaZ = Config.frameCdAForward, kA = Config.angularDragK;
@@ -453,7 +452,7 @@ namespace FPVRacer.Physics
                     -0.5f * rho * cdaX * v.x * speedXZ,
                     -0.5f * rho * cdaY * v.y * Mathf.Abs(v.y),
                     -0.5f * rho * cdaZ * v.z * speedXZ);
-                return ReferenceIntegrator(state, state.orientation * (capF + aero), capT - kA * w, dt);
+                return ReferenceIntegrator(state, state.orientation * (totalForce + aero), totalTorque - kA * w, dt);
             }
             DroneState next = RK4Integrator.Step(state, dt, s =>
             {
@@ -465,11 +464,11 @@ namespace FPVRacer.Physics
                     -0.5f * rho * cdaX * vw.x * speedXZ,
                     -0.5f * rho * cdaY * vw.y * Mathf.Abs(vw.y),
                     -0.5f * rho * cdaZ * vw.z * speedXZ);
-                Vector3 dVel = s.orientation * (capF + aero) / mass
+                Vector3 dVel = s.orientation * (totalForce + aero) / mass
                                + new Vector3(0f, -g, 0f);
 
                 Vector3 om = s.angularVelocity;
-                Vector3 torque = capT - kA * om;
+                Vector3 torque = totalTorque - kA * om;
                 // Euler: I*dω = torque - ω × (I*ω)
                 Vector3 Iw = new Vector3(Ixx * om.x, Iyy * om.y, Izz * om.z);
                 Vector3 gyro = Vector3.Cross(om, Iw);
