@@ -83,7 +83,7 @@ namespace FPVRacer.Physics
 
         public static DroneConfig Create()
         {
-            var wing = new DroneConfig
+            var cfg = new DroneConfig
             {
                 modelVersion = 4, referencePhysics = true, hardwarePhysics = true,
                 kv = 1800f, voltage = 22.2f, batteryCells = 6, batteryWeightKg = 0.222f,
@@ -130,15 +130,15 @@ namespace FPVRacer.Physics
             // the principal moments.
             float angle = 0.5f * Mathf.Atan2(2f * yz, yy - zz);
             float c = Mathf.Cos(angle), sn = Mathf.Sin(angle);
-            wing.Ixx = xx;
-            wing.Iyy = c * c * yy + 2f * c * sn * yz + sn * sn * zz;
-            wing.Izz = sn * sn * yy - 2f * c * sn * yz + c * c * zz;
+            cfg.Ixx = xx;
+            cfg.Iyy = c * c * yy + 2f * c * sn * yz + sn * sn * zz;
+            cfg.Izz = sn * sn * yy - 2f * c * sn * yz + c * c * zz;
             // The principal-axis tilt is stored in degrees about X.
-            wing.hardwareInertiaRotation = new Vector3(angle * Mathf.Rad2Deg, 0f, 0f);
-            wing.mass = mass;
-            wing.hardwareCenterOfMass = com;
-            wing.rotorPlaneHeight = 0.021f;
-            return wing;
+            cfg.hardwareInertiaRotation = new Vector3(angle * Mathf.Rad2Deg, 0f, 0f);
+            cfg.mass = mass;
+            cfg.hardwareCenterOfMass = com;
+            cfg.rotorPlaneHeight = 0.021f;
+            return cfg;
         }
     }
 }
