@@ -18,13 +18,13 @@ namespace FPVRacer.Physics
             Vector3 local = Quaternion.Inverse(orientation) * airVelocity.normalized;
             // Drag area is weighted by the body-frame direction of airflow: side 0.53, vertical 1,
             // fore-aft 0.285.
-            float denominator = 0.53f * modifiers.x * Mathf.Abs(local.x)
+            float areaFactor = 0.53f * modifiers.x * Mathf.Abs(local.x)
                 + modifiers.y * Mathf.Abs(local.y)
                 + 0.285f * modifiers.z * Mathf.Abs(local.z);
             // Coefficient falls smoothly from 0.019 at rest to 0.014 at 15 m/s and above.
             float coefficient = 0.014f + 0.005f *
                 (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(speed / 15f)));
-            Vector3 drag = -airVelocity.normalized * (speed * speed * coefficient * denominator);
+            Vector3 drag = -airVelocity.normalized * (speed * speed * coefficient * areaFactor);
 
             float groundSpeed = velocity.magnitude;
             float thrust = groundSpeed > 0.5f
@@ -42,7 +42,7 @@ namespace FPVRacer.Physics
             Vector3 horizontalWind = new Vector3(wind.x, 0f, wind.z);
             Vector3 total = velocity + horizontalWind;
             Vector3 lift = -axis * cosine * ReferenceCurves.FrameLift[frameIndex * 10]
-                * total.sqrMagnitude * denominator * 0.0032f * liftModifier;
+                * total.sqrMagnitude * areaFactor * 0.0032f * liftModifier;
             // Thrust is subtracted along up, so rawThrust must carry the sign convention the
             // caller expects.
             return drag - up * thrust + lift;

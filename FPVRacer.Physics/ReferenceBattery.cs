@@ -39,9 +39,9 @@ namespace FPVRacer.Physics
             if (Emulate)
             {
                 // Converts amps × seconds to amp-hours, scaled by 0.75.
-                float usedHours = current * dt * 0.75f / 3600f;
-                UsedMah += usedHours * 1000f;
-                StateOfCharge = Mathf.Max(0f, StateOfCharge - usedHours /
+                float usedAmpHours = current * dt * 0.75f / 3600f;
+                UsedMah += usedAmpHours * 1000f;
+                StateOfCharge = Mathf.Max(0f, StateOfCharge - usedAmpHours /
                     Mathf.Max(1e-3f, config.batteryCapacityMah / 1000f));
                 // Piecewise per-cell curve: 4.2 V full, 3.864 V at 90%, 3.528 V at 5%, 3 V empty.
                 cellVoltage = StateOfCharge > 0.9f ? 3.864f + 3.36f * (StateOfCharge - 0.9f)

@@ -96,31 +96,31 @@ namespace FPVRacer.Physics
                 return;
             }
 
-            bool lightSource = config.velocidroneLightSwitch;
-            if (lightSource) root.name = "LightSwitch Reference Physics";
-            Box(root, lightSource ? new Vector3(0.19771859f, 0.01f, 0.20511642f) : new Vector3(0.23f, 0.01f, 0.23f),
-                lightSource ? new Vector3(0.00067253f, 0.02068462f, -0.00033626f) : Vector3.zero, blades);
-            Box(root, lightSource ? new Vector3(0.16108124f, 0.045f, 0.15839112f) : new Vector3(0.19f, 0.045f, 0.19f),
-                lightSource ? new Vector3(0.00033627f, 0.02068462f, 0.00033626f) : Vector3.zero, undercarriage);
-            if (lightSource) Box(root, Vector3.one * 0.05f, new Vector3(0f, 0.02193835f, 0f), blades);
+            bool lightSwitch = config.velocidroneLightSwitch;
+            if (lightSwitch) root.name = "LightSwitch Reference Physics";
+            Box(root, lightSwitch ? new Vector3(0.19771859f, 0.01f, 0.20511642f) : new Vector3(0.23f, 0.01f, 0.23f),
+                lightSwitch ? new Vector3(0.00067253f, 0.02068462f, -0.00033626f) : Vector3.zero, blades);
+            Box(root, lightSwitch ? new Vector3(0.16108124f, 0.045f, 0.15839112f) : new Vector3(0.19f, 0.045f, 0.19f),
+                lightSwitch ? new Vector3(0.00033627f, 0.02068462f, 0.00033626f) : Vector3.zero, undercarriage);
+            if (lightSwitch) Box(root, Vector3.one * 0.05f, new Vector3(0f, 0.02193835f, 0f), blades);
             SphereCollider impactSphere = root.AddComponent<SphereCollider>();
             impactSphere.radius = 0.03f;
             impactSphere.center = new Vector3(0f, 0.0083f, 0.032f);
-            if (lightSource) impactSphere.center = new Vector3(0f, 0.02293835f, 0.032f);
+            if (lightSwitch) impactSphere.center = new Vector3(0f, 0.02293835f, 0.032f);
             impactSphere.sharedMaterial = blades;
 
             var battery = new GameObject("Battery");
             battery.layer = root.layer;
             battery.transform.SetParent(root.transform, false);
             // This local offset must match the one Reset uses, or the joint starts stretched.
-            battery.transform.localPosition = new Vector3(0f, lightSource ? -0.023160705f : -0.0448f, 0f);
+            battery.transform.localPosition = new Vector3(0f, lightSwitch ? -0.023160705f : -0.0448f, 0f);
             this.battery = battery.AddComponent<Rigidbody>();
             this.battery.mass = config.batteryWeightKg;
             this.battery.useGravity = false;
             this.battery.linearDamping = 0f;
             this.battery.angularDamping = 0.05f;
             this.battery.centerOfMass = new Vector3(0f, 0.0448f, 0f);
-            if (lightSource) this.battery.centerOfMass = new Vector3(0f, 0.022234276f, 0f);
+            if (lightSwitch) this.battery.centerOfMass = new Vector3(0f, 0.022234276f, 0f);
             this.battery.inertiaTensorRotation = Quaternion.identity;
             this.battery.inertiaTensor = Vector3.one * 0.0001f;
             this.battery.maxAngularVelocity = 300f;
