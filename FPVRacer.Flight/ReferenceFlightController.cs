@@ -788,8 +788,8 @@ namespace FPVRacer.Flight {
             pid.pid[(int)PidIndex.PID_LEVEL] = new PidCoefficient_t(50u, 50u, 75u, 0u);
             pid.pid[(int)PidIndex.PID_MAG] = new PidCoefficient_t(40u, 0u, 0u, 0u);
             pid.pid[(int)PidIndex.PID_VEL] = new PidCoefficient_t(55u, 55u, 75u, 0u);
-            pid.pidSumLimit = 500u;
-            pid.pidSumLimitYaw = 400u;
+            pid.pidSumLimit = PIDSUM_LIMIT;
+            pid.pidSumLimitYaw = PIDSUM_LIMIT_YAW;
             pid.yawLowpassHz = 0u;
             pid.dtermLowpassHz = 100u;
             pid.dtermNotchHz = 260u;
@@ -1125,8 +1125,8 @@ namespace FPVRacer.Flight {
             config.midrc = MIDRC;
             config.mincheck = 1050u;
             config.maxcheck = 1900u;
-            config.rxMinUsec = 885u;
-            config.rxMaxUsec = 2115u;
+            config.rxMinUsec = MIN_RC_CHANNEL;
+            config.rxMaxUsec = MAX_RC_CHANNEL_RANGE;
             config.rcSmoothingType = 0u;
             config.rcSmoothingCutoff = RC_SMOOTHING_CUTOFF;
             config.rcSmoothingDebugAxis = 0u;
@@ -1720,7 +1720,7 @@ namespace FPVRacer.Flight {
             public uint crashLimitYaw;
             public uint itermLimit;
             public float feedforwardTransition;
-            public PidCoefficient_t[] pid = new PidCoefficient_t[10];
+            public PidCoefficient_t[] pid = new PidCoefficient_t[(int)PidIndex.PID_ITEM_COUNT];
         }
 
         private class RxConfig_t {
