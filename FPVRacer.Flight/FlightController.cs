@@ -310,7 +310,7 @@ namespace FPVRacer.Flight
         /// Indices 0-2 smooth the roll, pitch and yaw setpoints and index 3 the throttle, all only
         /// for the hardware profile.
         /// </summary>
-        readonly Pt3Filter[] measuredRc = { new Pt3Filter(), new Pt3Filter(), new Pt3Filter(), new Pt3Filter() };
+        readonly Pt3Filter[] hardwareRc = { new Pt3Filter(), new Pt3Filter(), new Pt3Filter(), new Pt3Filter() };
         public float InputThrottle { get { return inputThrottle; } }
         public float InputRoll { get { return inputRoll; } }
         public float InputPitch { get { return inputPitch; } }
@@ -386,7 +386,7 @@ namespace FPVRacer.Flight
 
         public void RebuildPIDs()
         {
-            foreach (Pt3Filter f in measuredRc) f.Reset();
+            foreach (Pt3Filter f in hardwareRc) f.Reset();
             if (ReferenceMode)
             {
                 _reference = new ReferenceFlightController(this);
@@ -479,9 +479,9 @@ namespace FPVRacer.Flight
             {
                 // PT3 state starts from zero after Reset, so the smoothed setpoints ramp up after
                 // a rebuild.
-                SetpointRoll = measuredRc[0].Apply(SetpointRoll, 41, dt);
-                SetpointPitch = measuredRc[1].Apply(SetpointPitch, 41, dt);
-                SetpointYaw = measuredRc[2].Apply(SetpointYaw, 41, dt);
+                SetpointRoll = hardwareRc[0].Apply(SetpointRoll, 41, dt);
+                SetpointPitch = hardwareRc[1].Apply(SetpointPitch, 41, dt);
+                SetpointYaw = hardwareRc[2].Apply(SetpointYaw, 41, dt);
             }
 
             // gyro deg/s — angularVelocity ist rad/s;
@@ -495,7 +495,7 @@ namespace FPVRacer.Flight
             float thr = ApplyThrottleLimit(thrRaw);
             if (HardwareProfile)
             {
-                thr = measuredRc[3].Apply(thr, 41, dt);
+                thr = hardwareRc[3].Apply(thr, 41, dt);
             }
 
             // TPA und Anti-Gravity laufen immer.
@@ -628,7 +628,7 @@ namespace FPVRacer.Flight
         // Reset PIDs (drop integrator/filter state).
         public void ResetPIDs()
         {
-            foreach (Pt3Filter f in measuredRc) f.Reset();
+            foreach (Pt3Filter f in hardwareRc) f.Reset();
             if (ReferenceMode) { _reference = new ReferenceFlightController(this); }
             // With no axes yet, building them is the whole reset.
             if (_axRoll == null) { RebuildPIDs(); return; }
